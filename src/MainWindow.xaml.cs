@@ -83,12 +83,12 @@ namespace JalneRo
 
             // Passing the private key explicitly covers RSA keys; for any other key type the
             // signer is built from the certificate alone and ComputeSignature must locate its key.
-            if (certificate.PrivateKey is RSACng rsaCng)
+            if (certificate.GetRSAPrivateKey() is RSACng rsaCng)
             {
                 cmsSigner = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber,
                             certificate, rsaCng);
             }
-            else if (certificate.PrivateKey is RSACryptoServiceProvider rsaCryptoServiceProvider)
+            else if (certificate.GetRSAPrivateKey() is RSACryptoServiceProvider rsaCryptoServiceProvider)
             {
                 cmsSigner = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber,
                             certificate, rsaCryptoServiceProvider);
@@ -127,9 +127,7 @@ namespace JalneRo
                 File.WriteAllBytes(path + ".p7s", final);
             }
             MessageBox.Show($"Am semnat {SelectedFiles.Count} fișiere");
-            // The sign button is not refreshed here, so it stays enabled over an empty list until
-            // files are added again.
-            SelectedFiles.Clear();
+            ButtonReset(sender, e);
         }
 
         private void FilePick(object sender, RoutedEventArgs e)
@@ -146,6 +144,7 @@ namespace JalneRo
         {
             SelectedFiles.Clear();
             FileList.Visibility = Visibility.Hidden;
+            UpdateSignButton();
         }
 
         void UpdateSignButton()
