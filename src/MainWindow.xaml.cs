@@ -104,7 +104,7 @@ namespace JalneRo
 
         private void ButtonCert(object sender, RoutedEventArgs e)
         {
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
             var cs = X509Certificate2UI.SelectFromCollection(store.Certificates, "Selectare certificat", "Selectează certificatul cu care vrei să semnezi", X509SelectionFlag.SingleSelection);
             // Cancelling the dialog keeps any previously chosen certificate.
@@ -120,11 +120,19 @@ namespace JalneRo
         {
             foreach (var path in SelectedFiles)
             {
-                // Files are signed one after another; an unreadable file or signing failure stops
-                // the loop, leaving earlier .p7s copies written and the list uncleared.
-                var final = Sign(File.ReadAllBytes(path), cert);
-                // Overwrites any existing .p7s beside the source file without asking.
-                File.WriteAllBytes(path + ".p7s", final);
+                // Files are signed one after another; an unreadable file or signing failure is shown
+                // and stops the loop, leaving earlier .p7s copies written and the list uncleared.
+                try
+                {
+                    var final = Sign(File.ReadAllBytes(path), cert);
+                    // Overwrites any existing .p7s beside the source file without asking.
+                    File.WriteAllBytes(path + ".p7s", final);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"Nu am putut semna {path}: {ex.Message}");
+                    return;
+                }
             }
             MessageBox.Show($"Am semnat {SelectedFiles.Count} fișiere");
             ButtonReset(sender, e);
