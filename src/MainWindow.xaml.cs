@@ -79,7 +79,7 @@ namespace JalneRo
             // than signed separately; ReadSignedFile relies on this to recover them from
             // ContentInfo.Content.
             var signedCms = new SignedCms(contentInfo, false);
-            CmsSigner cmsSigner = null;
+            CmsSigner cmsSigner;
 
             // Passing the private key explicitly covers RSA keys; for any other key type the
             // signer is built from the certificate alone and ComputeSignature must locate its key.
