@@ -124,9 +124,9 @@ namespace JalneRo
                 // and stops the loop, leaving earlier .p7s copies written and the list uncleared.
                 try
                 {
-                    var final = Sign(File.ReadAllBytes(path), cert);
+                    var signedData = Sign(File.ReadAllBytes(path), cert);
                     // Overwrites any existing .p7s beside the source file without asking.
-                    File.WriteAllBytes(path + ".p7s", final);
+                    File.WriteAllBytes(path + ".p7s", signedData);
                 }
                 catch (Exception ex)
                 {
